@@ -246,9 +246,9 @@ namespace torneTec.SessionManagerGUI.Licensing
             foreach (var item in duplicates)
             {
                 // Duplicates are removed after the loop, because changing the list while iterating
-                // over it would throw. Remove uses value equality and removes the first equal
-                // item, which may be the one that was kept.
-                items.Remove(item);
+                // over it would throw. The instance itself is removed, not the first equal item,
+                // so the copy that was kept stays.
+                items.RemoveAll(x => ReferenceEquals(x, item));
             }
         }
 
