@@ -532,8 +532,7 @@ namespace torneTec.SessionManagerGUI.Licensing
             // ReSharper disable once PossibleNullReferenceException
             RuntimeLicense data = obj as RuntimeLicense;
 
-            RuntimeLicense me = this;
-            return IsIdenticalByValue(me, data);
+            return IsIdenticalByValue(this, data);
         }
 
 
