@@ -113,7 +113,7 @@ namespace torneTec.SessionManagerGUI.Licensing
         public enum LicenseType
         {
             /// <summary>
-            /// Unituned runtime license type.
+            /// Undefined runtime license type.
             /// </summary>
             Undefined = 0,
 
